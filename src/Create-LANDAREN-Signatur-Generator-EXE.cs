@@ -483,7 +483,7 @@ namespace BelneLin {
         reg.CheckedChanged += delegate {
           if (programmatic || !reg.Checked) return;
           programmatic = true;
-          try { legalGroup.Checked = false; }
+          try { legalGroup.Checked = false; registerCheck.Checked = true; }
           finally { programmatic = false; }
         };
       }
@@ -491,7 +491,7 @@ namespace BelneLin {
       foreach (TextBox box in new[] { nameBox, roleBox, mailBox, customCompanyBox, orgBox, streetBox, zipBox, cityBox, phoneBox, faxBox, mobileBox, repNameBox, repPhoneBox, repMailBox, orgPhoneBox, orgMailBox }) {
         TextBox b = box;
         b.TextChanged += delegate {
-          if (b == orgBox) { Read(); Autofill(); RefreshOrgSuggestions(); }
+          if (b == orgBox && !programmatic) { Read(); Autofill(); RefreshOrgSuggestions(); }
           else { Read(); }
           renderTimer.Start();
           saveTimer.Start();
@@ -613,6 +613,7 @@ namespace BelneLin {
     }
 
     private void Read() {
+      if (programmatic) return;
       state.Name = nameBox.Text.Trim();
       state.Role = roleBox.Text.Trim();
       state.Mail = mailBox.Text.Trim();
@@ -672,7 +673,7 @@ namespace BelneLin {
         mailBox.Text = state.Mail;
         companyBox.SelectedIndex = Math.Max(0, Array.IndexOf(new[] {
           "LANDAREN Pflegedienste GmbH","LANDAREN Sozialdienste GmbH","LANDAREN Soziale Arbeit GmbH",
-          "LANDAREN Service GmbH","LANDAREN Cydevex gem. GmbH","LANDAREN Kreisverband Galneren e. V.","Eigenes Unternehmen …" }, state.Company));
+          "LANDAREN Service GmbH","LANDAREN Cydevex gem. GmbH","LANDAREN Kreisverband Galneren e. V.","__custom" }, state.Company));
         customCompanyBox.Text = state.CustomCompany;
         customCompanyBox.Visible = (state.Company == "__custom");
         orgBox.Text = state.Org;

@@ -57,7 +57,11 @@ namespace BelneLin
                     try
                     {
                         var file = new FileInfo(path);
-                        if (file.Exists && file.Length > MaxBytes) file.MoveTo(RotatedPath);
+                        if (file.Exists && file.Length > MaxBytes)
+                        {
+                            File.Delete(RotatedPath);
+                            file.MoveTo(RotatedPath);
+                        }
                     }
                     catch { }
 
