@@ -400,7 +400,7 @@ namespace BelneLin {
       s5.Controls.Add(saveBtn);
       installBtn = new Button { Text = "Direkt als Standardsignatur einrichten", AutoSize = true, MinimumSize = new Size(340, 46), Left = 0, Top = 242, BackColor = Color.FromArgb(184, 0, 25), ForeColor = Color.White, FlatStyle = FlatStyle.Flat };
       s5.Controls.Add(installBtn);
-      installStatus = new Label { Text = "Empfohlen: Outlook vorher schließen. Die Einrichtung speichert Signatur und Bilder über Word/Outlook.", Left = 0, Top = 300, MaximumSize = new Size(470, 0) };
+      installStatus = new Label { Text = "Empfohlen: Outlook vorher schließen. Die Einrichtung speichert Signatur und Bilder über Word/Outlook.", Left = 0, Top = 300, AutoSize = true, MaximumSize = new Size(470, 0) };
       s5.Controls.Add(installStatus);
       sendSupportBtn = new Button { Text = "An Support senden", AutoSize = true, MinimumSize = new Size(340, 42), Left = 0, Top = 352, Visible = false };
       sendSupportBtn.Click += delegate { SendSupportReport(); };

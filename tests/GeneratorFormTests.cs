@@ -87,6 +87,18 @@ namespace BelneLin.Tests
             Assert.DoesNotContain("HRB 3615 BHV", html);
         }
 
+        [Fact]
+        public void StatusLineAfterCopyingShowsTheWholeResult()
+        {
+            Open();
+            TestEnvironment.Call(form, "DevJumpTo", 5);
+            Control<Button>("copyBtn").PerformClick();
+            TestEnvironment.Pump();
+            Label status = Control<Label>("installStatus");
+            Assert.Equal("Signatur kopiert – in Outlook einfügen.", status.Text);
+            Assert.True(status.Width >= Math.Min(status.GetPreferredSize(new System.Drawing.Size(470, 0)).Width, 470));
+        }
+
         private string Validate(int step) { return (string)TestEnvironment.Call(form, "Validate", step); }
 
         [Fact]
