@@ -475,7 +475,10 @@ namespace BelneLin {
       legalGroup.CheckedChanged += delegate {
         if (programmatic || !legalGroup.Checked) return;
         programmatic = true;
-        try { vereinCheck.Checked = awogCheck.Checked = pflegeCheck.Checked = sozialCheck.Checked = arbeitCheck.Checked = serviceCheck.Checked = false; }
+        try {
+          vereinCheck.Checked = awogCheck.Checked = pflegeCheck.Checked = sozialCheck.Checked = arbeitCheck.Checked = serviceCheck.Checked = false;
+          state.Verein = state.AwogGmbh = state.Pflegedienste = state.Sozialdienste = state.SozialeArbeit = state.Service = false;
+        }
         finally { programmatic = false; }
       };
       foreach (CheckBox cb in new CheckBox[] { vereinCheck, awogCheck, pflegeCheck, sozialCheck, arbeitCheck, serviceCheck }) {
@@ -527,7 +530,7 @@ namespace BelneLin {
 
       companyBox.SelectedIndexChanged += delegate { Read(); customCompanyBox.Visible = (companyBox.SelectedIndex == 6); renderTimer.Start(); saveTimer.Start(); };
       datePicker.ValueChanged += delegate { Read(); renderTimer.Start(); saveTimer.Start(); };
-      repAnredeBox.SelectedIndexChanged += delegate { Read(); saveTimer.Start(); };
+      repAnredeBox.SelectedIndexChanged += delegate { Read(); renderTimer.Start(); saveTimer.Start(); };
 
       copyBtn.Click += delegate { CopySignature(delegate { return SignatureBuilder.CurrentHtml(state, false); }, "Signatur kopiert – in Outlook einfügen."); };
       absenceBtn.Click += delegate { CopyAbsence(); };
@@ -604,6 +607,7 @@ namespace BelneLin {
       try {
         vereinCheck.Checked = awogCheck.Checked = pflegeCheck.Checked = sozialCheck.Checked = arbeitCheck.Checked = serviceCheck.Checked = c;
         registerCheck.Checked = c;
+        if (c) legalGroup.Checked = false;
       }
       finally { programmatic = false; }
       if (c && GroupNameBoxText() == "") state.GroupName = "Unternehmensgruppe LANDAREN Galneren";

@@ -96,9 +96,9 @@ namespace BelneLin
                 switch ((uint)com.ErrorCode)
                 {
                     case 0x80010114: cause = "Word oder Outlook wurde im Hintergrund unerwartet beendet."; break;
-                    case 0x80010105: cause = "Office meldet Überlastung – den Versuch erneut ausführen."; break;
+                    case 0x80010001: cause = "Office meldet Überlastung – den Versuch erneut ausführen."; break;
                     case 0x800401E3: cause = "Office-Automatisierung nicht verfügbar (Outlook/Word startet nicht)."; break;
-                    case 0x80010001: cause = "Office hat den Aufruf abgelehnt – bitte die IT hinzuziehen."; break;
+                    case 0x80010105: cause = "Office hat beim Aufruf einen Fehler gemeldet – bitte die IT hinzuziehen."; break;
                 }
                 if (cause != null) result += "\r\n  Ursache: " + cause;
             }

@@ -39,6 +39,7 @@ namespace BelneLin
         public static Device LoadDevice()
         {
             Device device = new Device();
+            bool readable = true;
             try
             {
                 if (File.Exists(DevicePath))
@@ -52,9 +53,10 @@ namespace BelneLin
                     }
                 }
             }
-            catch { }
+            catch { readable = false; }
             if (device.fingerprint == "") device.fingerprint = MachineFingerprint();
-            SaveDevice(device);
+            // Nicht lesbare device.json nicht mit einer neuen Identität überschreiben.
+            if (readable) SaveDevice(device);
             return device;
         }
 
@@ -163,7 +165,7 @@ namespace BelneLin
                 JavaScriptSerializer serializer = new JavaScriptSerializer();
                 string logText = File.Exists(Log.FilePath) ? File.ReadAllText(Log.FilePath, Encoding.UTF8) : "";
                 string rotated = File.Exists(Log.RotatedPath) ? File.ReadAllText(Log.RotatedPath, Encoding.UTF8) : "";
-                if (rotated != "") logText += "\r\n──── Historie: log-alt.txt ────\r\n" + rotated;
+                if (rotated != "") logText = "──── Historie: log-alt.txt ────\r\n" + rotated + "\r\n" + logText;
                 List<SupportEvent> events = BuildEvents(logText, 200);
                 progress("Protokoll wird aufbereitet … (" + events.Count + " Einträge)");
                 Payload payload = BuildPayload(serializer, app, device, events);
@@ -230,7 +232,11 @@ namespace BelneLin
                     {
                         int status = 0;
                         HttpWebResponse httpResponse = webEx.Response as HttpWebResponse;
-                        if (httpResponse != null) status = (int)httpResponse.StatusCode;
+                        if (httpResponse != null)
+                        {
+                            status = (int)httpResponse.StatusCode;
+                            httpResponse.Close();
+                        }
                         if (status >= 400 && status < 500)
                         {
                             // Server hat die Anlage endgültig abgewiesen (4xx) — Wiederholen hätte keinen Zweck.

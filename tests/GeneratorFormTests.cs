@@ -88,6 +88,22 @@ namespace BelneLin.Tests
         }
 
         [Fact]
+        public void AllRegisterEntriesTickedAfterTheGroupOptionAppearInTheSignature()
+        {
+            Open();
+            TestEnvironment.Call(form, "DevJumpTo", 2);
+            CheckBox all = Control<CheckBox>("allQmCheck");
+            all.Checked = false;
+            Control<CheckBox>("pflegeCheck").Checked = true;
+            Control<CheckBox>("legalGroup").Checked = true;
+            all.Checked = true;
+
+            Assert.False(Control<CheckBox>("legalGroup").Checked);
+            Assert.False(State.Group);
+            Assert.Contains("<div>Eingetragen beim Amtsgericht Bremen unter HRB 3615 BHV</div>", SignatureBuilder.Build(State));
+        }
+
+        [Fact]
         public void StatusLineAfterCopyingShowsTheWholeResult()
         {
             Open();

@@ -45,6 +45,9 @@ namespace BelneLin.Tests
         public void SendReturnsTheTicketAndKeepsIt()
         {
             string folder = TestEnvironment.NewFolder("support");
+            string history = "";
+            for (int i = 0; i < 250; i++) history += "2026-12-01 10:00:00.000 INFO  alt " + i + "\r\n";
+            File.WriteAllText(Log.RotatedPath, history);
             using (new SupportServer(port, folder))
             {
                 SupportResult result = Send("http://127.0.0.1:" + port + "/api/v1");

@@ -67,6 +67,7 @@ namespace BelneLin {
       new string[] { "geschäftsstelle", "Musterstraße 1", "12345", "Bremerhaven" },
       new string[] { "zentralverwaltung (gst)", "Musterstraße 1", "12345", "Bremerhaven" },
       new string[] { "it-abteilung", "Beispielweg 39", "12345", "Bremerhaven" },
+      new string[] { "pflegezentrum lotte-lemke-haus", "Lindenallee 2a", "12345", "Bremerhaven" },
       new string[] { "lotte-lemke-haus", "Lindenallee 2a", "12345", "Bremerhaven" },
       new string[] { "lotte-lemke-tagespflege", "Lindenallee 2a", "12345", "Bremerhaven" },
       new string[] { "pflegezentrum gerhard-van-heukelum-haus", "Ahornweg 2", "12345", "Bremerhaven" },

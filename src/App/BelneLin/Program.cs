@@ -69,7 +69,7 @@ namespace BelneLin
             using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\Classes\LANDAREN.SignatureProfile"))
                 key.SetValue("", "LANDAREN-Signatur");
             using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\Classes\LANDAREN.SignatureProfile\DefaultIcon"))
-                key.SetValue("", "\"" + Application.ExecutablePath + ",0\"");
+                key.SetValue("", "\"" + Application.ExecutablePath + "\",0");
             using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\Classes\LANDAREN.SignatureProfile\shell\open\command"))
                 key.SetValue("", command);
             using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\Classes\.awosignatur"))
