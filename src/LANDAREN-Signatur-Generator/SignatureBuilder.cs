@@ -251,7 +251,7 @@ namespace BelneLin {
       string role = s.Role ?? "";
 
       var person = new List<string>();
-      if (s.Greeting) person.Add("<div style=\"font-size:11pt;color:#000000;margin-bottom:14px;\"><img src=\"data:image/png;base64,iVBORw0KGgoAAAANSUhEUgAAABAAAAAQCAYAAAAf8/9hAAAAOUlEQVR42mNgGFRgB4PkfxgmRQ5DAbpCfHI4FRCDh5MB5BhCdEwQrZlYQ0hOUCRrxmUIRUmbYVADAC7BzqGnfojpAAAAAElFTkSuQmCC\" alt=\"Herz\" width=\"16\" height=\"16\" style=\"border:none;width:16px;height:16px;vertical-align:-2px;\">lichen Dank vorab und mit freundlichen Grüßen</div>");
+      if (s.Greeting) person.Add("<div style=\"font-size:11pt;color:#000000;margin-bottom:14px;\"><img src=\"data:image/png;base64," + HeartPng + "\" alt=\"Herz\" width=\"16\" height=\"16\" style=\"border:none;width:16px;height:16px;vertical-align:-2px;\">lichen Dank vorab und mit freundlichen Grüßen</div>");
       string addrName = (prefix != "" ? prefix + " " : "") + name;
       if (prefix != "" || name != "") person.Add("<div style=\"font-size:11pt;color:#000000;\">" + Esc(addrName) + "</div>");
       if (role != "") person.Add("<div style=\"font-size:9pt;color:#000000;\">" + Esc(role) + "</div>");
@@ -384,7 +384,7 @@ namespace BelneLin {
           string gl2 = s.GreenLine2 ?? "";
           if (gl1 != "" || gl2 != "") {
             blocks.Add(Gap(38));
-            string gb = "<div style=\"font-size:9pt;color:#008000;\"><img src=\"data:image/png;base64,iVBORw0KGgoAAAANSUhEUgAAAEAAAABACAYAAACqaXHeAAAAAXNSR0IArs4c6QAAAARnQU1BAACxjwv8YQUAAAAJcEhZcwAADsMAAA7DAcdvqGQAAAJVSURBVHhe7ZotUwMxEIZXIiuRSCQSWYnkJyD5Cbicq0TWMAOuBo8sDllZiaysREK22Rvm9ra9XJu7ZpO8M0/LHPeRd5t0d+8KReeWgUv6K0Oh+Qq+7fs1bclMFSwsv5Yv2pKRDNyReYeBR/pPBjIwsaY3jQBU8LNbElmogjkzX/NBeyQsA1PB+D8GHmjPBGXgwppct0w32aS7FCqYMbP7WNARCcnAjWB0P5glkpGb+quWycPgUpjQGZTLwJNg0Ic5nUGxsMzFHC8b7AazhmphmSsZ82e9W0IqheWtbKovMzqjIrlO7/ipz8EsokpY1kpGjmelZyngp2/skJu82FfJmIyBd3Y8ovS+gasDukpgTkIlsX8JzEmgJO5bAnNUl8Ru6vctgTmKS2L84pJN9eWVzqhIp5bAHHUl8eklMAdvn6upA47t/rp4pitELANXdqDhpj7HwC1dKVJVsGwNOiwRd4fhur8uIuwOXfe3ZQMdCnyIEll3GL776yKi7lDu/rAIOrUKrMEU2D5/1N0hPuGRzRwHplY1cqkw9PcBrvvIU2Ct8FVgjYIbpLg25cGHIuLGCKeoPOiwGLinK0Yk96OH79Zgh2FrrxfZ7TKcmvJgh2JJV45AoVOeL1GkxmFSni8RpMbhUp4vZ0yNw6c8X86QGsdKeb6MmhrHTXm+jJgax095voyQGve1vv14s3wycJu0b18UPEDFgfJPD7dloxIAa7YEoASgBKBBCYB9zUYlANZsCUDeAZjuDDeJ5BcgOBj+6aQE+juoEgC7g3RgKnQGoCgnAfwBvIfVKCgcctsAAAAASUVORK5CYII=\" alt=\"\" width=\"20\" height=\"20\" style=\"width:20px;height:20px;vertical-align:-5px;border:none;margin-right:6px;\">" + Esc(gl1) + "</div>";
+            string gb = "<div style=\"font-size:9pt;color:#008000;\"><img src=\"data:image/png;base64," + UmweltPng + "\" alt=\"\" width=\"20\" height=\"20\" style=\"width:20px;height:20px;vertical-align:-5px;border:none;margin-right:6px;\">" + Esc(gl1) + "</div>";
             if (gl2 != "") gb += "<div style=\"font-size:9pt;color:#008000;\">" + Esc(gl2) + "</div>";
             blocks.Add("<div data-block=\"green\">" + gb + "</div>");
           }
@@ -484,12 +484,12 @@ namespace BelneLin {
       if (hasLogo) html = html.Replace(logoSrc, "src=\"cid:landaren-logo@signature.local\"");
 
       // Inline greeting heart (data: URI from the markup) → cid image.
-      string heartSrc = "src=\"" + Esc("data:image/png;base64,iVBORw0KGgoAAAANSUhEUgAAABAAAAAQCAYAAAAf8/9hAAAAOUlEQVR42mNgGFRgB4PkfxgmRQ5DAbpCfHI4FRCDh5MB5BhCdEwQrZlYQ0hOUCRrxmUIRUmbYVADAC7BzqGnfojpAAAAAElFTkSuQmCC") + "\"";
+      string heartSrc = "src=\"" + Esc("data:image/png;base64," + HeartPng) + "\"";
       bool hasHeart = html.IndexOf(heartSrc, StringComparison.Ordinal) != -1;
       if (hasHeart) html = html.Replace(heartSrc, "src=\"cid:herz@signature.local\"");
 
       // Green notice icon (data: URI) → cid image
-      string umweltSrc = "src=\"" + Esc("data:image/png;base64,iVBORw0KGgoAAAANSUhEUgAAAEAAAABACAYAAACqaXHeAAAAAXNSR0IArs4c6QAAAARnQU1BAACxjwv8YQUAAAAJcEhZcwAADsMAAA7DAcdvqGQAAAJVSURBVHhe7ZotUwMxEIZXIiuRSCQSWYnkJyD5Cbicq0TWMAOuBo8sDllZiaysREK22Rvm9ra9XJu7ZpO8M0/LHPeRd5t0d+8KReeWgUv6K0Oh+Qq+7fs1bclMFSwsv5Yv2pKRDNyReYeBR/pPBjIwsaY3jQBU8LNbElmogjkzX/NBeyQsA1PB+D8GHmjPBGXgwppct0w32aS7FCqYMbP7WNARCcnAjWB0P5glkpGb+quWycPgUpjQGZTLwJNg0Ic5nUGxsMzFHC8b7AazhmphmSsZ82e9W0IqheWtbKovMzqjIrlO7/ipz8EsokpY1kpGjmelZyngp2/skJu82FfJmIyBd3Y8ovS+gasDukpgTkIlsX8JzEmgJO5bAnNUl8Ru6vctgTmKS2L84pJN9eWVzqhIp5bAHHUl8eklMAdvn6upA47t/rp4pitELANXdqDhpj7HwC1dKVJVsGwNOiwRd4fhur8uIuwOXfe3ZQMdCnyIEll3GL776yKi7lDu/rAIOrUKrMEU2D5/1N0hPuGRzRwHplY1cqkw9PcBrvvIU2Ct8FVgjYIbpLg25cGHIuLGCKeoPOiwGLinK0Yk96OH79Zgh2FrrxfZ7TKcmvJgh2JJV45AoVOeL1GkxmFSni8RpMbhUp4vZ0yNw6c8X86QGsdKeb6MmhrHTXm+jJgax095voyQGve1vv14s3wycJu0b18UPEDFgfJPD7dloxIAa7YEoASgBKBBCYB9zUYlANZsCUDeAZjuDDeJ5BcgOBj+6aQE+juoEgC7g3RgKnQGoCgnAfwBvIfVKCgcctsAAAAASUVORK5CYII=") + "\"";
+      string umweltSrc = "src=\"" + Esc("data:image/png;base64," + UmweltPng) + "\"";
       bool hasUmwelt = html.IndexOf(umweltSrc, StringComparison.Ordinal) != -1;
       if (hasUmwelt) html = html.Replace(umweltSrc, "src=\"cid:umwelt@signature.local\"");
 
