@@ -210,7 +210,7 @@ namespace BelneLin
                         byte[] bytes = Encoding.UTF8.GetBytes(payload.json);
                         request.ContentLength = bytes.Length;
                         progress("Protokoll wird übertragen … (" + events.Count + " Einträge, Versuch " + (attempt + 1) + " von 3)");
-                        using (Stream out0 = request.GetRequestStream()) out0.Write(bytes, 0, bytes.Length);
+                        using (Stream requestStream = request.GetRequestStream()) requestStream.Write(bytes, 0, bytes.Length);
                         progress("Bestätigung wird abgewartet …");
                         using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
                         {
@@ -292,8 +292,8 @@ namespace BelneLin
 
         static Payload BuildPayload(JavaScriptSerializer serializer, string app, SupportSettings.Device device, List<SupportEvent> events)
         {
-            string events_json = serializer.Serialize(events);
-            string digest = SupportSettings.Sha256Hex(events_json);
+            string eventsJson = serializer.Serialize(events);
+            string digest = SupportSettings.Sha256Hex(eventsJson);
             Dictionary<string, object> payload = new Dictionary<string, object>
             {
                 { "schema", 1 }, { "app", app }, { "appVersion", SupportSettings.AppVersion },

@@ -76,7 +76,7 @@ namespace BelneLin.Tests
         {
             Open();
             TestEnvironment.Call(form, "DevJumpTo", 2);
-            CheckBox all = Control<CheckBox>("allQmCheck");
+            CheckBox all = Control<CheckBox>("allRegisterCheck");
             Assert.True(all.Checked);
             all.Checked = false;
             Control<CheckBox>("pflegeCheck").Checked = true;
@@ -92,7 +92,7 @@ namespace BelneLin.Tests
         {
             Open();
             TestEnvironment.Call(form, "DevJumpTo", 2);
-            CheckBox all = Control<CheckBox>("allQmCheck");
+            CheckBox all = Control<CheckBox>("allRegisterCheck");
             all.Checked = false;
             Control<CheckBox>("pflegeCheck").Checked = true;
             Control<CheckBox>("legalGroup").Checked = true;

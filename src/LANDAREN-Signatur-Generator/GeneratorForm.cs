@@ -52,7 +52,7 @@ namespace BelneLin {
     private string autoNameRep = "";
     private TextBox nameBox, roleBox, mailBox, customCompanyBox, orgBox, streetBox, zipBox, cityBox, phoneBox, faxBox, mobileBox, repNameBox, repPhoneBox, repMailBox, orgPhoneBox, orgMailBox;
     private ComboBox companyBox, repAnredeBox;
-    private CheckBox allQmCheck, groupCheck = new CheckBox(), registerCheck = new CheckBox(), reviewed, vereinCheck, awogCheck, pflegeCheck, sozialCheck, arbeitCheck, serviceCheck;
+    private CheckBox allRegisterCheck, groupCheck = new CheckBox(), registerCheck = new CheckBox(), reviewed, vereinCheck, awogCheck, pflegeCheck, sozialCheck, arbeitCheck, serviceCheck;
     private DateTimePicker datePicker;
     private Button copyBtn, shortBtn, absenceBtn, saveBtn, installBtn;
     private Label installStatus;
@@ -322,8 +322,8 @@ namespace BelneLin {
       s1.Controls.Add(mobileBox);
 
       Panel s2 = steps[2];
-      allQmCheck = new CheckBox { Text = "Alle Register-Einträge anzeigen", AutoSize = true, Top = 0 };
-      s2.Controls.Add(allQmCheck);
+      allRegisterCheck = new CheckBox { Text = "Alle Register-Einträge anzeigen", AutoSize = true, Top = 0 };
+      s2.Controls.Add(allRegisterCheck);
       Label stableHint = Cap("Die DSGVO-Hinweise, die Grußformel und der grüne Umwelt-Hinweis sind fester Bestandteil jeder Signatur. Mit der Karte setzen Sie alle Register-Einträge auf einmal.");
       stableHint.MaximumSize = new Size(456, 0);
       Label scopeHint = Cap("Welche Gesellschaften erscheinen in Ihrer Signatur? (Mehrfachauswahl möglich)");
@@ -342,7 +342,7 @@ namespace BelneLin {
         scopeFlow.Controls.Add(c);
       }
       FlowLayoutPanel regFlow = new FlowLayoutPanel { Left = 0, Top = 0, Width = 480, AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false };
-      foreach (Control c in new Control[] { allQmCheck, stableHint, scopeHint, scopeFlow }) {
+      foreach (Control c in new Control[] { allRegisterCheck, stableHint, scopeHint, scopeFlow }) {
         c.Margin = new Padding(0, 4, 0, 4);
         regFlow.Controls.Add(c);
       }
@@ -502,13 +502,13 @@ namespace BelneLin {
       }
       foreach (CheckBox c in new[] { groupCheck, registerCheck, vereinCheck, awogCheck, pflegeCheck, sozialCheck, arbeitCheck, serviceCheck, legalGroup }) {
         CheckBox k = c;
-        k.CheckedChanged += delegate { SyncAllQm(); Read(); renderTimer.Start(); saveTimer.Start(); };
+        k.CheckedChanged += delegate { SyncAllRegister(); Read(); renderTimer.Start(); saveTimer.Start(); };
       }
       foreach (RadioButton r in new[] { abbrNone, abbrIA, abbrIV, abbrPPA }) {
         RadioButton k = r;
         k.CheckedChanged += delegate { Read(); renderTimer.Start(); saveTimer.Start(); };
       }
-      allQmCheck.CheckedChanged += AllQmChanged;
+      allRegisterCheck.CheckedChanged += AllRegisterChanged;
 
       nameBox.TextChanged += delegate { AutoMail(nameBox, mailBox, ref autoMailMain); };
       mailBox.TextChanged += delegate { AutoName(mailBox, nameBox, ref autoNameMain); };
@@ -594,15 +594,15 @@ namespace BelneLin {
       if (corrected != mailBox.Text && corrected != "") mailBox.Text = corrected;
     }
 
-    private void SyncAllQm() {
+    private void SyncAllRegister() {
       bool all = registerCheck.Checked && vereinCheck.Checked && awogCheck.Checked && pflegeCheck.Checked && sozialCheck.Checked && arbeitCheck.Checked && serviceCheck.Checked;
-      allQmCheck.CheckedChanged -= AllQmChanged;
-      allQmCheck.Checked = all;
-      allQmCheck.CheckedChanged += AllQmChanged;
+      allRegisterCheck.CheckedChanged -= AllRegisterChanged;
+      allRegisterCheck.Checked = all;
+      allRegisterCheck.CheckedChanged += AllRegisterChanged;
     }
 
-    private void AllQmChanged(object sender, EventArgs e) {
-      bool c = allQmCheck.Checked;
+    private void AllRegisterChanged(object sender, EventArgs e) {
+      bool c = allRegisterCheck.Checked;
       programmatic = true;
       try {
         vereinCheck.Checked = awogCheck.Checked = pflegeCheck.Checked = sozialCheck.Checked = arbeitCheck.Checked = serviceCheck.Checked = c;
@@ -610,7 +610,7 @@ namespace BelneLin {
         if (c) legalGroup.Checked = false;
       }
       finally { programmatic = false; }
-      if (c && GroupNameBoxText() == "") state.GroupName = "Unternehmensgruppe LANDAREN Galneren";
+      if (c && CurrentGroupName() == "") state.GroupName = "Unternehmensgruppe LANDAREN Galneren";
       Read();
       RenderPreview();
       SaveState();
@@ -664,7 +664,7 @@ namespace BelneLin {
       state.OrgMail = orgMailBox.Text.Trim();
     }
 
-    private string GroupNameBoxText() {
+    private string CurrentGroupName() {
       if (groupCheck.Checked && legalGroup.Checked && state.GroupName == "") state.GroupName = "Unternehmensgruppe LANDAREN Galneren";
       return state.GroupName;
     }
@@ -713,7 +713,7 @@ namespace BelneLin {
         repMailBox.Text = state.RepMail;
         orgPhoneBox.Text = state.OrgPhone;
         orgMailBox.Text = state.OrgMail;
-        SyncAllQm();
+        SyncAllRegister();
       }
       finally { programmatic = false; }
     }
