@@ -16,7 +16,7 @@ namespace BelneLin
         public const string AppVersion = "0.5";
         public const string DefaultEndpoint = "https://support-server.example/api/v1";
 
-        static readonly string BaseDirectory = System.IO.Path.Combine(
+        static readonly string BaseDirectory = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LANDAREN", "Signaturassistent");
         public static string DevicePath { get { Directory.CreateDirectory(BaseDirectory); return Path.Combine(BaseDirectory, "device.json"); } }
 

@@ -1,5 +1,4 @@
 using System;
-using System.CodeDom.Compiler;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
@@ -722,7 +721,7 @@ namespace BelneLin {
       errorLabel.Visible = false;
       errorLabel.Text = "";
       for (int i = 0; i < steps.Length; i++) steps[i].Visible = (i == step);
-      stepLabel.Text = "Schritt " + (step + 1) + " von 6 · " + Titles[step];
+      stepLabel.Text = "Schritt " + (step + 1) + " von " + steps.Length + " · " + Titles[step];
       back.Visible = step > 0;
       next.Visible = step < 5;
       next.Text = NextLabels[step];
@@ -886,12 +885,11 @@ namespace BelneLin {
       busyStatus.Text = "Outlook wird geprüft …";
       busyOverlay.Visible = true;
       busyOverlay.BringToFront();
-      Profile selected = p;
       Thread t = new Thread(delegate() {
         string resultName = null;
         string failure = null;
         Exception failureError = null;
-        try { resultName = OfficeInstaller.Install(selected, BusyProgress).Name; }
+        try { resultName = OfficeInstaller.Install(p, BusyProgress).Name; }
         catch (Exception e) { Log.Error("Einrichtung fehlgeschlagen", e); failureError = e; failure = Log.Describe(e); }
         Invoke(new Action(delegate {
           busy = false;
@@ -906,13 +904,11 @@ namespace BelneLin {
             return;
           }
           installStatus.Text = "Gespeichert als \"" + resultName + "\". Öffnen Sie Outlook und prüfen Sie eine neue E-Mail und eine Antwort.";
-          MessageBoxButtons mb = MessageBoxButtons.OK;
-          MessageBoxIcon mi = MessageBoxIcon.Information;
           MessageBox.Show(this,
             "Ihre neue Signatur heißt: " + resultName + "\r\n\r\n" +
             "Öffnen Sie Outlook wieder. Prüfen Sie eine neue E-Mail und eine Antwort: Sind Ihre Signatur und alle Bilder sichtbar?\r\n\r\n" +
             "Falls die automatische Auswahl fehlt: Datei → Optionen → E-Mail → Signaturen.",
-            "LANDAREN Signatur", mb, mi);
+            "LANDAREN Signatur", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }));
       });
       t.IsBackground = true;
@@ -1142,7 +1138,7 @@ namespace BelneLin {
     }
 
     private void DevShowSupportErrorTexts() {
-      System.Text.StringBuilder sb = new System.Text.StringBuilder();
+      StringBuilder sb = new StringBuilder();
       sb.AppendLine("HTTP-Statuscodes:");
       foreach (int code in new int[] { 400, 401, 403, 404, 409, 429, 500, 503 }) {
         sb.AppendLine("  HTTP " + code + ": " + SupportSender.FriendlySendError(code, WebExceptionStatus.Success));
@@ -1163,7 +1159,7 @@ namespace BelneLin {
 
     private void DevValidationMatrix() {
       Read();
-      System.Text.StringBuilder sb = new System.Text.StringBuilder();
+      StringBuilder sb = new StringBuilder();
       for (int i = 0; i <= 4; i++) {
         string v = Validate(i);
         sb.AppendLine("Schritt " + (i + 1) + ": " + (v == "" ? "OK" : v));

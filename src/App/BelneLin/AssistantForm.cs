@@ -208,8 +208,7 @@ namespace BelneLin
                 }
                 catch (Exception ex)
                 {
-                    string details = Log.Describe(ex);
-                    failureDetails = details + "\r\n\r\nProtokolldatei: " + Log.FilePath;
+                    failureDetails = Log.Describe(ex) + "\r\n\r\nProtokolldatei: " + Log.FilePath;
                     Action show = delegate()
                     {
                         title.Text = "Die Einrichtung braucht Ihre Hilfe";
